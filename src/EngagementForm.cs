@@ -120,6 +120,10 @@ namespace NationalInstruments.UDC.Engagement
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                undoBringToFrontTimer.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -217,6 +217,11 @@ namespace NationalInstruments.UDC.Engagement
             }
 
             EngagementProvider.AttachControlForEngagements(EngagementForm.EngagementControl);
+            // A later CreateSession on the same form subscribes again, so any earlier handlers are
+            // removed first and each engagement is handled once.
+            EngagementForm.EngagementControl.EngagementAvailable -= OnEngagementAvailable;
+            EngagementForm.EngagementControl.EngagementClosed -= OnEngagementClosed;
+            EngagementForm.FormClosing -= OnEngagementFormClosing;
             EngagementForm.EngagementControl.EngagementAvailable += OnEngagementAvailable;
             EngagementForm.EngagementControl.EngagementClosed += OnEngagementClosed;
             EngagementForm.FormClosing += OnEngagementFormClosing;
