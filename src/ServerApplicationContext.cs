@@ -23,7 +23,7 @@ namespace NationalInstruments.UDC.Engagement
         /// 1,500,000 ms is 25 minutes between heartbeats, measured from the last logged usage
         /// value.
         /// </summary>
-        public const int GainisightHeartbeatInterval = 1500000; //ms
+        public const int GainsightHeartbeatInterval = 1500000; //ms
         /// <summary>
         /// Once this many failures are stored, further ones are dropped and the RPC layer appends a
         /// marker event.
@@ -51,7 +51,7 @@ namespace NationalInstruments.UDC.Engagement
         /// </summary>
         private Task shutdownTask;
 
-        public ServerApplicationContext(string keyFileId, int checkShutdownInterval = CheckShutdownInterval, int gainsightHeartbeatInterval = GainisightHeartbeatInterval) 
+        public ServerApplicationContext(string keyFileId, int checkShutdownInterval = CheckShutdownInterval, int gainsightHeartbeatInterval = GainsightHeartbeatInterval) 
             : this(keyFileId, new TimerAdaptor(checkShutdownInterval), new TimerAdaptor(gainsightHeartbeatInterval), new GainsightEngagementProvider(), new EngagementUIAction())
         { 
         }

@@ -83,7 +83,7 @@ namespace NationalInstruments.UDC.Engagement.Tests
             return Connect();
         }
 
-        public Helper StartContext(int heartbeatInterval = ServerApplicationContext.GainisightHeartbeatInterval)
+        public Helper StartContext(int heartbeatInterval = ServerApplicationContext.GainsightHeartbeatInterval)
         {
             UIWork.Add(() =>
             {
