@@ -290,9 +290,9 @@ namespace NationalInstruments.UDC.Engagement
         }
 
         /// <summary>
-        // This closing event only triggers when user manually closes engagement form
-        // Programmatical closing will not trigger this event
-        // Closed event will be triggered
+        /// This closing event only triggers when user manually closes engagement form
+        /// Programmatical closing will not trigger this event
+        /// Closed event will be triggered
         /// </summary>
         private void OnEngagementFormClosing(object sender, FormClosingEventArgs e)
         {
